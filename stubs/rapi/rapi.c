@@ -1,0 +1,84 @@
+/* Stand-in for rapi.dll and the Windows CE device behind it, for machines that have neither.
+ * The device's storage is the local folder named by RAPI_DEVICE_ROOT; when that is unset or
+ * not a folder, no device is connected. Built by the Makefile beside this file into rapi.dll.so,
+ * found by the program through LD_LIBRARY_PATH. It serves only the six calls of src/Program.cs. */
+#include <fcntl.h>
+#include <iconv.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <unistd.h>
+
+#define E_FAIL 0x80004005u
+
+typedef struct {
+    int cbsize;
+    void *heRapiInit;
+    uint32_t hrRapiInit;
+} RAPIINIT;
+
+static const char *device_root(void) {
+    const char *root = getenv("RAPI_DEVICE_ROOT");
+    struct stat st;
+    if (root == NULL || stat(root, &st) != 0 || !S_ISDIR(st.st_mode))
+        return NULL;
+    return root;
+}
+
+int CeRapiInit(void) {
+    return device_root() ? 0 : (int)E_FAIL;
+}
+
+int CeRapiUninit(void) {
+    return 0;
+}
+
+void CeRapiInitEx(RAPIINIT *pRapiInit) {
+    pRapiInit->hrRapiInit = device_root() ? 0 : E_FAIL;
+}
+
+int CeCloseHandle(void *hObject) {
+    return close((int)(intptr_t)hObject) == 0;
+}
+
+void *CeCreateFile(const uint16_t *lpFileName, uint32_t dwDesiredAccess, int dwShareMode,
+                   int lpSecurityAttributes, int dwCreationDisposition,
+                   int dwFlagsAndAttributes, int hTemplateFile) {
+    const char *root = device_root();
+    size_t units = 0;
+    while (lpFileName[units])
+        units++;
+    size_t rootLen = root ? strlen(root) : 0;
+    size_t size = rootLen + 1 + units * 3 + 1;
+    char *path = malloc(size);
+    char *in = (char *)lpFileName, *out = path + rootLen + 1;
+    size_t inLeft = units * 2, outLeft = units * 3;
+    iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
+    size_t converted = iconv(cd, &in, &inLeft, &out, &outLeft);
+    iconv_close(cd);
+    int fd = -1;
+    if (root && converted != (size_t)-1) {
+        *out = '\0';
+        memcpy(path, root, rootLen);
+        path[rootLen] = '/';
+        for (char *c = path + rootLen; *c; c++)
+            if (*c == '\\')
+                *c = '/';
+        struct stat st;
+        fd = open(path, O_RDONLY);
+        if (fd >= 0 && (fstat(fd, &st) != 0 || S_ISDIR(st.st_mode))) {
+            close(fd);
+            fd = -1;
+        }
+    }
+    free(path);
+    return (void *)(intptr_t)fd;
+}
+
+int CeReadFile(void *hFile, unsigned char *lpBuffer, int nNumberOfbytesToRead,
+               int *lpNumberOfbytesRead, int lpOverlapped) {
+    ssize_t n = read((int)(intptr_t)hFile, lpBuffer, nNumberOfbytesToRead);
+    *lpNumberOfbytesRead = n > 0 ? (int)n : 0;
+    return n >= 0;
+}
