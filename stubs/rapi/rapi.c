@@ -46,31 +46,28 @@ void *CeCreateFile(const uint16_t *lpFileName, uint32_t dwDesiredAccess, int dwS
                    int lpSecurityAttributes, int dwCreationDisposition,
                    int dwFlagsAndAttributes, int hTemplateFile) {
     const char *root = device_root();
+    if (root == NULL)
+        return (void *)(intptr_t)-1;
     size_t units = 0;
     while (lpFileName[units])
         units++;
-    size_t rootLen = root ? strlen(root) : 0;
-    size_t size = rootLen + 1 + units * 3 + 1;
-    char *path = malloc(size);
+    size_t rootLen = strlen(root), inLeft = units * 2, outLeft = units * 3;
+    char *path = malloc(rootLen + 1 + outLeft + 1);
     char *in = (char *)lpFileName, *out = path + rootLen + 1;
-    size_t inLeft = units * 2, outLeft = units * 3;
+    memcpy(path, root, rootLen);
+    path[rootLen] = '/';
     iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
     size_t converted = iconv(cd, &in, &inLeft, &out, &outLeft);
     iconv_close(cd);
-    int fd = -1;
-    if (root && converted != (size_t)-1) {
-        *out = '\0';
-        memcpy(path, root, rootLen);
-        path[rootLen] = '/';
-        for (char *c = path + rootLen; *c; c++)
-            if (*c == '\\')
-                *c = '/';
-        struct stat st;
-        fd = open(path, O_RDONLY);
-        if (fd >= 0 && (fstat(fd, &st) != 0 || S_ISDIR(st.st_mode))) {
-            close(fd);
-            fd = -1;
-        }
+    *out = '\0';
+    for (char *c = path + rootLen + 1; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    struct stat st;
+    int fd = converted == (size_t)-1 ? -1 : open(path, O_RDONLY);
+    if (fd >= 0 && (fstat(fd, &st) != 0 || S_ISDIR(st.st_mode))) {
+        close(fd);
+        fd = -1;
     }
     free(path);
     return (void *)(intptr_t)fd;
