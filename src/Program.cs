@@ -7,6 +7,7 @@ namespace ASUtils
     class Program
     {
         const int ERROR_SUCCESS = 0;
+        const uint WAIT_OBJECT_0 = 0;
         const int OPEN_EXISTING = 3;
         const int INVALID_HANDLE_VALUE = -1;
         const int FILE_ATTRIBUTE_NORMAL = 0x00000080;
@@ -44,6 +45,9 @@ namespace ASUtils
         static extern int CeReadFile(IntPtr hFile, byte[] lpBuffer,
             int nNumberOfbytesToRead, ref int lpNumberOfbytesRead, int lpOverlapped);
 
+        [DllImport("kernel32.dll")]
+        static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
+
         static void mostrarAyuda() {
             Console.WriteLine("ASUtils. Utilidades para ActiveSync");
             Console.WriteLine("Formato:");
@@ -63,9 +67,11 @@ namespace ASUtils
 
                 CeRapiInitEx(ref prapiInit);
 
-                // A zero result in hrRapiInit means the device answered, so this probe doubles as
+                // hrRapiInit is set only when heRapiInit signals, so the probe waits up to 5 seconds
+                // for it. A zero result there means the device answered, so this probe doubles as
                 // the connection check.
-                ret = (prapiInit.hrRapiInit == ERROR_SUCCESS);
+                ret = (WaitForSingleObject(prapiInit.heRapiInit, 5000) == WAIT_OBJECT_0
+                    && prapiInit.hrRapiInit == ERROR_SUCCESS);
             } finally {
                 // Runs even if the probe throws, so the session is released either way.
                 // copiarFichero then opens its own session with CeRapiInit.
@@ -130,7 +136,13 @@ namespace ASUtils
                 Console.WriteLine("Copiando contenido");
                 // This first read primes the loop. A read of 0 bytes means end of file, so an
                 // empty source produces an empty destination.
-                CeReadFile(hSourceFile, lpBuffer, wbuff, ref lpNumberOfBytesRead, 0);
+                if (CeReadFile(hSourceFile, lpBuffer, wbuff, ref lpNumberOfBytesRead, 0) == 0)
+                {
+                    CeCloseHandle(hSourceFile);
+                    f.Close();
+                    Console.WriteLine("(-2) Error al copiar el contenido del archivo.");
+                    return -2;
+                }
                 while (lpNumberOfBytesRead > 0) {
                     // Only the bytes actually read are written; the last chunk is usually shorter
                     // than 4096.
@@ -177,11 +189,11 @@ namespace ASUtils
             }
         }
 
-        static void Main(string[] args) {
+        static int Main(string[] args) {
             if (args.Length == 0)
             {
                 mostrarAyuda();
-                return;
+                return 0;
             }
             // ToUpper makes the option case-insensitive, so "/c" also works. Arguments after the
             // destination are ignored.
@@ -190,10 +202,11 @@ namespace ASUtils
                 if (args.Length < 3)
                 {
                     mostrarAyuda();
-                    return;
+                    return 0;
                 }
-                copiarFichero(args[1], args[2]);
+                return copiarFichero(args[1], args[2]);
             }
+            return 0;
         }
 
     }

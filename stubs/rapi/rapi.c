@@ -4,6 +4,7 @@
  * found by the program through LD_LIBRARY_PATH. It serves only the six calls of src/Program.cs. */
 #include <fcntl.h>
 #include <iconv.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -26,16 +27,37 @@ static const char *device_root(void) {
     return root;
 }
 
+static pthread_t init_thread;
+static int init_pending = 0;
+static int init_event[2]; /* a pipe; its read end is the heRapiInit event, waited on by kernel32.c */
+
+/* Like the device, this answers CeRapiInitEx some time after the call has returned. */
+static void *answer_init(void *arg) {
+    RAPIINIT *pRapiInit = arg;
+    usleep(100000);
+    pRapiInit->hrRapiInit = device_root() ? 0 : E_FAIL;
+    write(init_event[1], "", 1);
+    return NULL;
+}
+
 int CeRapiInit(void) {
     return device_root() ? 0 : (int)E_FAIL;
 }
 
 int CeRapiUninit(void) {
+    if (init_pending) {
+        pthread_join(init_thread, NULL);
+        close(init_event[0]);
+        close(init_event[1]);
+        init_pending = 0;
+    }
     return 0;
 }
 
 void CeRapiInitEx(RAPIINIT *pRapiInit) {
-    pRapiInit->hrRapiInit = device_root() ? 0 : E_FAIL;
+    pipe(init_event);
+    pRapiInit->heRapiInit = (void *)(intptr_t)init_event[0];
+    init_pending = pthread_create(&init_thread, NULL, answer_init, pRapiInit) == 0;
 }
 
 int CeCloseHandle(void *hObject) {
