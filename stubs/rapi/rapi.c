@@ -27,6 +27,10 @@ static const char *device_root(void) {
     return root;
 }
 
+int CeRapiInit(void) {
+    return device_root() ? 0 : (int)E_FAIL;
+}
+
 static pthread_t init_thread;
 static int init_pending = 0;
 static int init_event[2]; /* a pipe; its read end is the heRapiInit event, waited on by kernel32.c */
@@ -35,13 +39,9 @@ static int init_event[2]; /* a pipe; its read end is the heRapiInit event, waite
 static void *answer_init(void *arg) {
     RAPIINIT *pRapiInit = arg;
     usleep(100000);
-    pRapiInit->hrRapiInit = device_root() ? 0 : E_FAIL;
+    pRapiInit->hrRapiInit = (uint32_t)CeRapiInit();
     write(init_event[1], "", 1);
     return NULL;
-}
-
-int CeRapiInit(void) {
-    return device_root() ? 0 : (int)E_FAIL;
 }
 
 int CeRapiUninit(void) {
