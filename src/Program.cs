@@ -103,7 +103,7 @@ namespace ASUtils
                 rapiResult = CeRapiInit();
                 // Only a zero result counts as success. The finally block relies on this flag, so
                 // CeRapiUninit is called only when CeRapiInit succeeded.
-                isInitialized = (rapiResult == 0);
+                isInitialized = (rapiResult == ERROR_SUCCESS);
 
                 if (!isInitialized)
                 {
