@@ -11,7 +11,7 @@ namespace ASUtils
         const int OPEN_EXISTING = 3;
         const int INVALID_HANDLE_VALUE = -1;
         const int FILE_ATTRIBUTE_NORMAL = 0x00000080;
-        const uint GENERIC_READ = (0x80000000);
+        const uint GENERIC_READ = 0x80000000;
 
         /// <summary>
         /// The field order and types must match the native RAPIINIT layout, since the structure is
@@ -59,8 +59,7 @@ namespace ASUtils
             bool ret;
             try
             {
-                RAPIINIT prapiInit;
-                prapiInit = new RAPIINIT();
+                RAPIINIT prapiInit = new RAPIINIT();
                 // The native call reads cbsize to know the structure's size, so it must be filled
                 // in before CeRapiInitEx runs.
                 prapiInit.cbsize = Marshal.SizeOf(prapiInit);
@@ -98,9 +97,7 @@ namespace ASUtils
                 Console.WriteLine("Conectado.");
 
                 Console.WriteLine("Iniciando comunicación.");
-                int rapiResult;
-
-                rapiResult = CeRapiInit();
+                int rapiResult = CeRapiInit();
                 // Only a zero result counts as success. The finally block relies on this flag, so
                 // CeRapiUninit is called only when CeRapiInit succeeded.
                 isInitialized = (rapiResult == ERROR_SUCCESS);
