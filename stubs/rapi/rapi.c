@@ -39,7 +39,7 @@ static int init_event[2]; /* a pipe; its read end is the heRapiInit event, waite
 static void *answer_init(void *arg) {
     RAPIINIT *pRapiInit = arg;
     usleep(100000);
-    pRapiInit->hrRapiInit = (uint32_t)CeRapiInit();
+    pRapiInit->hrRapiInit = CeRapiInit();
     write(init_event[1], "", 1);
     return NULL;
 }
